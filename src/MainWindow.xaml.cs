@@ -676,9 +676,9 @@ namespace R2_AddressSetter
                         DMXDATA[1 + i] = (byte)chars[i];
                     }
                     DataPackage data = new DataPackage();
-                    // Every queued package references DMXDATA itself, not a copy. The bytes sent
-                    // are whatever DMXDATA holds at the moment the sender dequeues them.
-                    data.data = DMXDATA;
+                    // Each queued package holds its own copy, as DMXDATA is rewritten while
+                    // earlier packets still wait in the queue.
+                    data.data = (byte[])DMXDATA.Clone();
                     data.size = 69;
                     for (int i = 0; i < 50; i++)
                     {
@@ -764,7 +764,7 @@ namespace R2_AddressSetter
                     }
                 }
                 DataPackage data2 = new DataPackage();
-                data2.data = DMXDATA;
+                data2.data = (byte[])DMXDATA.Clone();
                 data2.size = 69;
                 // Each packet is queued 10 times, which matches the 10 progress units per packet.
                 for (int i = 0; i < 10; i++)
