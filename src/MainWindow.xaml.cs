@@ -165,6 +165,8 @@ namespace R2_AddressSetter
                         }
                         catch
                         {
+                            // A failed write stops the sender, and with it the upload.
+                            UploaderThreadRunning = false;
                         }
                     }
                 }
@@ -237,10 +239,15 @@ namespace R2_AddressSetter
                     {
                         nr = 69;
                     }
-                    DMX_Port.BreakState = true;
-                    Thread.Sleep(1);
-                    DMX_Port.BreakState = false;
-                    DMX_Port.Write(DMXDATA, 0, nr);
+                    // Timer, command and upload frames share the port, so each frame goes out
+                    // whole under the lock.
+                    lock (thisLock)
+                    {
+                        DMX_Port.BreakState = true;
+                        Thread.Sleep(1);
+                        DMX_Port.BreakState = false;
+                        DMX_Port.Write(DMXDATA, 0, nr);
+                    }
                     Thread.Sleep(12);
                 }
                 catch (Exception)
@@ -377,7 +384,12 @@ namespace R2_AddressSetter
         {
             Slider sl = sender as Slider;
             int channel = int.Parse((String)sl.Tag);
-            DMXDATA[channel-1 + int.Parse(tb_offset.Text)] = (byte)sl.Value;
+            int offset = 0;
+            if (!int.TryParse(tb_offset.Text, out offset))
+            {
+                return;  // the offset box is empty while the user types
+            }
+            DMXDATA[channel-1 + offset] = (byte)sl.Value;
         }
 
         /// <summary>
@@ -590,6 +602,11 @@ namespace R2_AddressSetter
 
         private void bt_start_Click(object sender, RoutedEventArgs e)
         {
+            // Nothing to upload until a file is chosen.
+            if (FirmwareData == null)
+            {
+                return;
+            }
             this.Dispatcher.Invoke(new Action(() =>
                 {
                     bt_start.IsEnabled = false;
@@ -610,17 +627,18 @@ namespace R2_AddressSetter
                     }
                     progress.Maximum = sp_obj.Get_numberOfPackets();
                     progress.Minimum = 0;
-                    // The handler is added to a static event on every start, so repeated uploads
-                    // add more subscriptions.
+                    // The event is static, so the handler is removed before it is added again, and
+                    // repeated uploads keep one subscription.
+                    sp_fu_be._DataPacketSend -= new EventDelegate(sp_fu_be__DataPacketSend);
                     sp_fu_be._DataPacketSend += new EventDelegate(sp_fu_be__DataPacketSend);
                     sp_obj.StartUpload();
                 }
             }
             else
             {
-                // Serial progress counts 50 units for the reboot phase plus 10 for each queued
-                // packet.
-                progress.Maximum = ((FirmwareData.Length / 64) * 10) + 50;
+                // Serial progress counts 50 units for the reboot phase plus 10 for each data
+                // packet, with the packet count rounded up as in comUploadHandler.
+                progress.Maximum = (((FirmwareData.Length + 63) / 64) * 10) + 50;
                 progress.Minimum = 0;
                 progress.Value = 0;
                 bt_start.IsEnabled = false;
@@ -766,7 +784,7 @@ namespace R2_AddressSetter
                 DataPackage data2 = new DataPackage();
                 data2.data = (byte[])DMXDATA.Clone();
                 data2.size = 69;
-                // Each packet is queued 10 times, which matches the 10 progress units per packet.
+                // Each packet is queued 10 times, and each data packet adds 10 progress units.
                 for (int i = 0; i < 10; i++)
                 {
                     lock (thisLock)
@@ -776,8 +794,8 @@ namespace R2_AddressSetter
                 }
                 this.Dispatcher.Invoke(new Action(() =>
                 {
-                    progress.Value = ((packetCounter + 1) * 10) + 50;
-                    lb_progress.Content = (50 + ((packetCounter + 1) * 10)).ToString() + " of " + ((nr_of_packets * 10) + 50).ToString();
+                    progress.Value = (packetCounter * 10) + 50;
+                    lb_progress.Content = (50 + (packetCounter * 10)).ToString() + " of " + ((nr_of_packets * 10) + 50).ToString();
                 }), DispatcherPriority.Normal, new object[] { });
 
                 // The header gets 2.5 s before the first data block. Later packets are spaced 125
@@ -791,18 +809,20 @@ namespace R2_AddressSetter
                     Thread.Sleep(125);
                 }
                 packetCounter = packetCounter + 1;
-            } while ((file_offest < FirmwareData.Length));
+            } while ((file_offest < FirmwareData.Length) && UploaderThreadRunning);
             // The code waits for the queue to drain before stopping the sender, so the queued
-            // repeats still go out.
-            while (queue.Count > 0)
+            // repeats still go out. A tab switch, closing the window or a failed write stops the
+            // sender, and the upload ends without Done.
+            while (queue.Count > 0 && UploaderThreadRunning)
             {
                 Thread.Sleep(1);
             }
+            bool sent = UploaderThreadRunning;
             UploaderThreadRunning = false;
             this.Dispatcher.Invoke(new Action(() =>
             {
                 bt_start.IsEnabled = true;
-                lb_progress.Content = "Done";
+                lb_progress.Content = sent ? "Done" : "Stopped";
             }), DispatcherPriority.Normal, new object[] { });
         }
 
@@ -856,10 +876,14 @@ namespace R2_AddressSetter
         }
 
         /// <summary>
-        /// Each press creates and starts another 5 ms timer, and nothing stops it.
+        /// Each press stops the previous 5 ms timer and starts a new one.
         /// </summary>
         private void Button_Click_10(object sender, RoutedEventArgs e)
         {
+            if (seqTimer != null)
+            {
+                seqTimer.Stop();
+            }
             seqTimer = new System.Timers.Timer();
             seqTimer.Elapsed += new System.Timers.ElapsedEventHandler(seqTimer_Elapsed);
             seqTimer.Interval = 5;

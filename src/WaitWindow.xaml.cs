@@ -26,13 +26,14 @@ namespace R2_AddressSetter
 
         void t1_Elapsed(object sender, ElapsedEventArgs e)
         {
-            counter++;
+            // Counted on the UI thread, so overlapping ticks neither lose a count nor close twice.
             Dispatcher.Invoke(() =>
             {
+                counter++;
                 progress.Value = counter;
 
                 // 200 matches the progress bar Maximum, so changing one means changing the other.
-                if(counter >= 200)
+                if(counter == 200)
                 {
                     ((Timer)sender).Stop();
                     Close();
