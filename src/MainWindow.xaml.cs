@@ -21,7 +21,6 @@ namespace R2_AddressSetter
         String comport = null;
         private sp_fu_be sp_obj;
         private System.Timers.Timer DMXTimer = null;
-        private System.Timers.Timer uploadTimer;
         private bool ethernet = false;
         private System.IO.Ports.SerialPort DMX_Port = null;
         private object thisLock;
@@ -138,7 +137,7 @@ namespace R2_AddressSetter
         /// data bytes). It then waits about 15 ms, so frames go out at no more than roughly one per
         /// 15 ms.
         /// </summary>
-        private void uploadTimer_Elapsed()
+        private void uploadSenderLoop()
         {
             while (UploaderThreadRunning)
             {
@@ -658,7 +657,7 @@ namespace R2_AddressSetter
             {
                 crc += FirmwareData[i];
             }
-            UploaderThread = new Thread(this.uploadTimer_Elapsed);
+            UploaderThread = new Thread(this.uploadSenderLoop);
             UploaderThread.Priority = ThreadPriority.AboveNormal;
             UploaderThreadRunning = true;
             UploaderThread.Start();
