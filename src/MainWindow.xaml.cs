@@ -24,7 +24,7 @@ namespace R2_AddressSetter
         private bool ethernet = false;
         private System.IO.Ports.SerialPort DMX_Port = null;
         private object thisLock;
-        private Queue<DataPackage> queue;  // queue holding the packege for serial data
+        private Queue<DataPackage> queue;  // queue holding the packages for serial data
 
         private Thread UploaderThread;
         private bool UploaderThreadRunning = false;
@@ -58,7 +58,7 @@ namespace R2_AddressSetter
             ip = startwindow.getIP();
             comport = startwindow.getComPort();
 
-            thisLock = new object();  // lock to get thread save methods
+            thisLock = new object();  // lock to get thread safe methods
 
             if (ip != null)
             {
@@ -71,7 +71,7 @@ namespace R2_AddressSetter
                     // Index 0 holds the start code and 1..512 hold the channel levels, so DMX
                     // channel n sits at DMXDATA[n].
                     DMXDATA = new byte[513];
-                    DMXDATA[0] = 0x00; // smae start code as in R2
+                    DMXDATA[0] = 0x00; // same start code as in R2
 
                     DMXTimer = new System.Timers.Timer();
                     // The timer is only created here. It is switched on by
@@ -106,7 +106,7 @@ namespace R2_AddressSetter
                     DMX_Port.Open();
 
                     DMXDATA = new byte[513];
-                    DMXDATA[0] = 0x00; // smae start code as in R2
+                    DMXDATA[0] = 0x00; // same start code as in R2
 
                     DMXTimer = new System.Timers.Timer();
                     DMXTimer.Interval = 30;  // 30 ms
@@ -679,7 +679,7 @@ namespace R2_AddressSetter
                     }
                 }), DispatcherPriority.Normal, new object[] { });
 
-            int file_offest = 0;
+            int file_offset = 0;
             do
             {
                 // Before the header, the reboot command is queued 50 times. The 5 s sleep gives
@@ -717,7 +717,7 @@ namespace R2_AddressSetter
                 // bits of the length and of the count fit.
                 if (packetCounter == 0)
                 {
-                    DMXDATA[0] = 0x00; // smae start code as in R2
+                    DMXDATA[0] = 0x00; // same start code as in R2
                     DMXDATA[1] = (byte)(packetCounter >> 8);
                     DMXDATA[2] = (byte)packetCounter;
                     DMXDATA[3] = (byte)(FirmwareData.Length >> 8);
@@ -753,31 +753,31 @@ namespace R2_AddressSetter
                 }
                 else
                 {
-                    DMXDATA[0] = 0x00; // smae start code as in R2
+                    DMXDATA[0] = 0x00; // same start code as in R2
                     DMXDATA[1] = (byte)(packetCounter >> 8);
                     DMXDATA[2] = (byte)packetCounter;
                     // Data packets put the counter in bytes 1–2, the CRC-16 of the payload in
                     // bytes 3–4, and up to 64 file bytes from index 5. A final short block uses
                     // Length % 64 bytes.
-                    if ((FirmwareData.Length - file_offest) >= (64))
+                    if ((FirmwareData.Length - file_offset) >= (64))
                     {
                         byte[] tempData = new byte[64];
-                        Array.Copy(FirmwareData, file_offest, tempData, 0, 64);
-                        Array.Copy(FirmwareData, file_offest, DMXDATA, 5, 64);
+                        Array.Copy(FirmwareData, file_offset, tempData, 0, 64);
+                        Array.Copy(FirmwareData, file_offset, DMXDATA, 5, 64);
                         int tempInt = Crc8.CRC_16(tempData, 64);
                         DMXDATA[3] = (byte)(tempInt >> 8);
                         DMXDATA[4] = (byte)(tempInt);
-                        file_offest = file_offest + 64;
+                        file_offset = file_offset + 64;
                     }
                     else
                     {
                         byte[] tempData = new byte[64];
-                        Array.Copy(FirmwareData, file_offest, tempData, 0, (FirmwareData.Length % 64));
-                        Array.Copy(FirmwareData, file_offest, DMXDATA, 5, (FirmwareData.Length % 64));
+                        Array.Copy(FirmwareData, file_offset, tempData, 0, (FirmwareData.Length % 64));
+                        Array.Copy(FirmwareData, file_offset, DMXDATA, 5, (FirmwareData.Length % 64));
                         int tempInt = Crc8.CRC_16(tempData, (FirmwareData.Length % 64));
                         DMXDATA[3] = (byte)(tempInt >> 8);
                         DMXDATA[4] = (byte)(tempInt);
-                        file_offest = file_offest + (FirmwareData.Length % 64);
+                        file_offset = file_offset + (FirmwareData.Length % 64);
                     }
                 }
                 DataPackage data2 = new DataPackage();
@@ -808,7 +808,7 @@ namespace R2_AddressSetter
                     Thread.Sleep(125);
                 }
                 packetCounter = packetCounter + 1;
-            } while ((file_offest < FirmwareData.Length) && UploaderThreadRunning);
+            } while ((file_offset < FirmwareData.Length) && UploaderThreadRunning);
             // The code waits for the queue to drain before stopping the sender, so the queued
             // repeats still go out. A tab switch, closing the window or a failed write stops the
             // sender, and the upload ends without Done.
